@@ -1,0 +1,8 @@
+namespace Renrilix.Partners.Domain.Partners.Epayment
+{
+    public enum Step
+    {
+        Processing,
+        InnerError
+    }
+}

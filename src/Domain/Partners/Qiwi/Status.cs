@@ -1,0 +1,7 @@
+namespace Renrilix.Partners.Domain.Partners.Qiwi
+{
+    public enum Status
+    {
+        Paid
+    }
+}

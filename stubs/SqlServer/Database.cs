@@ -3,6 +3,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Row = System.Collections.Generic.Dictionary<string, object>;
 
 namespace SqlServerStandIn;
@@ -18,6 +19,7 @@ public sealed class Database
         Procedures = new Dictionary<string, Func<Row, Answer>>(StringComparer.OrdinalIgnoreCase)
         {
             ["banners_proc"] = BannersProc,
+            ["bot_count_add_proc"] = p => Inserted("bot_count", p),
         };
     }
 
@@ -59,9 +61,20 @@ public sealed class Database
         {
             case "WEB_BANNERS":
                 return new Answer(Table("banners").ToList());
+            case "WEB_STAT_SHOW":
+            case "WEB_STAT_CLICK":
+                // Each <item> of @xml is a row: its child elements are the columns.
+                return Inserted(Action(p) == "WEB_STAT_SHOW" ? "stat_show" : "stat_click", XDocument.Parse((string)p["xml"]).Root.Elements("item")
+                    .Select(item => NewRow(item.Elements().Select(e => (e.Name.LocalName, int.TryParse(e.Value, out var n) ? n : (object)e.Value)))).ToArray());
             default:
                 throw UnknownAction(p);
         }
+    }
+
+    private Answer Inserted(string table, params Row[] rows)
+    {
+        Table(table).AddRange(rows);
+        return new Answer(null, change: string.Join(" ", rows.Select(row => $"{table} + {Show(row)}")));
     }
 
     private List<Row> Table(string name) => Tables.TryGetValue(Name(name), out var table) ? table : throw new InvalidOperationException($"Invalid object name '{name}'.");
@@ -97,7 +110,8 @@ public sealed class Database
     public static string Show(object value) => value switch
     {
         null => "NULL",
-        string text => $"'{text}'",
+        string text => $"'{Regex.Replace(text, @"\r?\n\s*", "")}'",
+        DateTime time => time.ToString("yyyy-MM-dd HH:mm:ss"),
         Row row => "[" + string.Join(", ", row.Select(c => $"{c.Key}={Show(c.Value)}")) + "]",
         _ => Convert.ToString(value, CultureInfo.InvariantCulture)
     };

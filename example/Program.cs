@@ -3,6 +3,10 @@ using System.Threading.Tasks;
 using Renrilix.Partners.Domain.Metrik;
 using Renrilix.Partners.Domain.DbStore.Jwt;
 using Renrilix.Partners.Domain.DbStore.Metrika;
+using Renrilix.Partners.Domain.DbStore.Partners.Epayment;
+using Renrilix.Partners.Domain.Partners.Alfa;
+using Renrilix.Partners.Domain.Partners.Qiwi;
+using Renrilix.Partners.Domain.Partners.WebPay;
 
 namespace Example
 {
@@ -39,6 +43,31 @@ namespace Example
             metrik.AddBotCounter(bots);
             foreach (var bot in bots)
                 Console.WriteLine($"bot hits sent: {bot.Pokazov} from {bot.Ip} on banner {bot.BannerID}");
+
+            var payments = new AcquiringRepository(connectionString);
+            var order = new WebPaymentOrder { ClientId = 10, PaymentSystemId = 2, Amount = 320.50m, Comment = "Пополнение баланса", Seed = "seed-42" };
+            var registered = await payments.RegisterPaymentOrder(order);
+            Console.WriteLine($"registered: balance {registered.RegisterRenrilixResult?.PaymentBalanceId} ({registered.RegisterRenrilixResult?.Progress}), order id {order.PaymentOrderId}, merchant {registered.EpaymentSystemClient?.Login} at {registered.EpaymentSystemClient?.PaymentUrl}");
+            Console.WriteLine($"order number stored: {(await payments.UpdateOrderID(order.PaymentOrderId, "wp-order-2")).Result}");
+            var byNumber = (await payments.GetOrderByOrderNumber("wp-order-2")).Value;
+            Console.WriteLine($"by number: balance {byNumber.IdEpaymentBalance}, {byNumber.SummaRur} RUB, state {byNumber.IdEpaymentState}, merchant {byNumber.Merchant.Login}");
+            var processed = await payments.ProcessPaymentInRenrilixDb(order.PaymentOrderId, true, "IVAN PETROV", 1228, "4111********1111", 5550001, Guid.NewGuid());
+            var byId = (await payments.GetOrderById(order.PaymentOrderId)).Value;
+            Console.WriteLine($"processed: {processed.Result}; by id: balance {byId.IdEpaymentBalance}, state {byId.IdEpaymentState}");
+            Console.WriteLine($"unknown order number: {(await payments.GetOrderByOrderNumber("no-such-order")) == null}");
+
+            var invoiceType = (await payments.ClientsInvoiceType(30)).Value;
+            Console.WriteLine($"invoice type of client 30: {invoiceType.IdInvType} {invoiceType.Code} '{invoiceType.Reason}', max id {invoiceType.MaxId}");
+            var invoice = await payments.CreateInvoice(new CreateInvoiceData { IdClients = 30, Amount = 990m, Comment = "Счёт", IdInvoice = "inv-7", IdSatement = "st-7", EndDate = DateTime.Today.AddDays(10), IdInvtype = invoiceType.IdInvType, PaymPurpose = "Оплата услуг" });
+            Console.WriteLine($"invoice created: balance {invoice.Value} ({invoice.Result})");
+
+            var wallet = await payments.FetchPaymentClient(10);
+            Console.WriteLine($"QIWI merchant of client 10: {wallet.Result}, shop {wallet.Value.ShopId}, API {wallet.Value.ApiId}, max id {wallet.Value.MaxId}");
+            Console.WriteLine($"QIWI merchant of client 20: {(await payments.FetchPaymentClient(20)).Result}");
+            var bill = new PutBillInfo { IdClients = 10, IdEpaymentClients = wallet.Value.IdEpaymentClients, BillId = "bill-2", Amount = 500m, Valute = "RUB", User = "tel:+70000000001", Comment = "Пополнение", LifeTime = DateTime.Today.AddDays(3), Ip = "127.0.0.1", PaymentType = "qw" };
+            Console.WriteLine($"bill registered: {(await payments.PutBillRegistration(bill)).Value}");
+            Console.WriteLine($"merchant of bill-2: shop {(await payments.FetchMerchantByBill("bill-2")).Value?.ShopId}");
+            Console.WriteLine($"bill-2 paid: {await payments.OrderStatusNotification(bill)}; unknown bill paid: {await payments.OrderStatusNotification(new PutBillInfo { BillId = "bill-x", Amount = 1m })}");
 
             var keys = new KeyService(connectionString, "partners");
             var read = await keys.ReadSymmetricKeyAsync();

@@ -19,7 +19,12 @@ public sealed class Database
         Procedures = new Dictionary<string, Func<Row, Answer>>(StringComparer.OrdinalIgnoreCase)
         {
             ["banners_proc"] = BannersProc,
-            ["bot_count_add_proc"] = p => Inserted("bot_count", p),
+            ["bot_count_add_proc"] = p => new Answer(null, change: Insert("bot_count", p)),
+            ["epayment_system_proc"] = EpaymentSystemProc,
+            ["epayment_balance_update_order_id_proc"] = OrderIdProc,
+            ["epayment_get_id_invtype_by_id_clients"] = InvTypeProc,
+            ["epayment_balance_create_invoice_alfaclick_proc"] = CreateInvoiceProc,
+            ["epayment_balance_billing_proc"] = BillingProc,
         };
     }
 
@@ -64,17 +69,124 @@ public sealed class Database
             case "WEB_STAT_SHOW":
             case "WEB_STAT_CLICK":
                 // Each <item> of @xml is a row: its child elements are the columns.
-                return Inserted(Action(p) == "WEB_STAT_SHOW" ? "stat_show" : "stat_click", XDocument.Parse((string)p["xml"]).Root.Elements("item")
-                    .Select(item => NewRow(item.Elements().Select(e => (e.Name.LocalName, int.TryParse(e.Value, out var n) ? n : (object)e.Value)))).ToArray());
+                return new Answer(null, change: Insert(Action(p) == "WEB_STAT_SHOW" ? "stat_show" : "stat_click", XDocument.Parse((string)p["xml"]).Root.Elements("item")
+                    .Select(item => NewRow(item.Elements().Select(e => (e.Name.LocalName, int.TryParse(e.Value, out var n) ? n : (object)e.Value)))).ToArray()));
             default:
                 throw UnknownAction(p);
         }
     }
 
-    private Answer Inserted(string table, params Row[] rows)
+    private Answer EpaymentSystemProc(Row p)
+    {
+        switch (Action(p))
+        {
+            case "CL_BALANCE_ADD":
+                // No row when the client has no merchant for the system.
+                var merchant = Merchant(p["id_clients"], p["epayment_system_id"]);
+                if (merchant == null)
+                    return new Answer(new List<Row>());
+                var balance = NewRow(new[] { ("id_epayment_balance", (object)NextId("epayment_balance", "id_epayment_balance")), ("id_clients", p["id_clients"]),
+                    ("id_epayment_system", p["epayment_system_id"]), ("summa_rur", p["summa_rur"]), ("comment", p["comment"]), ("id_epayment_state", 0), ("seed", p.GetValueOrDefault("seed")) });
+                var change = Insert("epayment_balance", balance);
+                return new Answer(new List<Row> { NewRow(new[] { ("id", balance["id_epayment_balance"]) }.Concat(Columns(merchant)).Append(("http", Http(p["epayment_system_id"])))) }, change: change);
+            case "SYS_BALANCE_ST":
+                // State 1 on @is_ok = 1, 2 on @is_not = 1; keeps @tid, the card values and @orderId that were sent.
+                var state = Same(p["is_ok"], 1) ? 1 : Same(p["is_not"], 1) ? 2 : (object)null;
+                return new Answer(null, change: Update("epayment_balance", Balance(p), Columns(p).Where(c => c.Item1 is not ("action" or "id_epayment_balance" or "is_ok" or "is_not"))
+                    .Append(("id_epayment_state", state)).Where(c => c.Item2 != null).ToArray()));
+            default:
+                throw UnknownAction(p);
+        }
+    }
+
+    private Answer OrderIdProc(Row p)
+    {
+        switch (Action(p))
+        {
+            case null:
+                return new Answer(null, change: Update("epayment_balance", Balance(p), ("order_id", p["order_id"])));
+            case "GET_ORDER_BY_NUMBER":
+            case "GET_ORDER_BY_ID":
+                var balance = Action(p) == "GET_ORDER_BY_ID" ? Balance(p) : Find("epayment_balance", ("order_id", p["order_id"]));
+                if (balance == null)
+                    return new Answer(new List<Row>());
+                var merchant = Merchant(balance["id_clients"], balance.GetValueOrDefault("id_epayment_system"));
+                return new Answer(new List<Row> { NewRow(new[] { ("id_epayment_balance", balance["id_epayment_balance"]), ("summa_rur", balance["summa_rur"]),
+                    ("id_epayment_state", balance["id_epayment_state"]), ("login", merchant?["login"]), ("pass", merchant?["pass"]), ("http", Http(balance.GetValueOrDefault("id_epayment_system"))) }) });
+            default:
+                throw UnknownAction(p);
+        }
+    }
+
+    private Answer InvTypeProc(Row p)
+    {
+        var maxId = Table("epayment_balance").Where(b => Same(b["id_clients"], p["id_clients"])).Select(b => (int)b["id_epayment_balance"]).DefaultIfEmpty(0).Max();
+        var action = Action(p);
+        if (action == null)
+        {
+            var client = Find("epayment_clients", ("id_clients", p["id_clients"]));
+            var invType = client == null ? null : Find("invtype", ("id_invtype", client["id_invtype"]));
+            return new Answer(client == null ? new List<Row>() : new List<Row> { NewRow(new[] { ("id_invtype", client["id_invtype"]), ("code", invType?["code"]), ("reason", invType?["reason"]), ("maxId", maxId) }) });
+        }
+        if (!action.EndsWith("_INFO"))
+            throw UnknownAction(p);
+        // NAME_INFO: the merchant for @id_epayment_system, or when none is sent, for the system called NAME.
+        var merchant = Merchant(p["id_clients"], p.GetValueOrDefault("id_epayment_system") ?? Find("epayment_system", ("name", action[..^5]))?["id_epayment_system"]);
+        return new Answer(merchant == null ? new List<Row>() : new List<Row> { NewRow(Columns(merchant).Append(("maxId", maxId))) });
+    }
+
+    private Answer CreateInvoiceProc(Row p)
+    {
+        var balance = NewRow(new[] { ("id_epayment_balance", (object)NextId("epayment_balance", "id_epayment_balance")) }.Concat(Columns(p).Where(c => c.Item1 != "id_epayment_balance")));
+        var answer = new Answer(null, change: Insert("epayment_balance", balance));
+        answer.Outputs["id_epayment_balance"] = balance["id_epayment_balance"];
+        return answer;
+    }
+
+    private Answer BillingProc(Row p)
+    {
+        switch (Action(p))
+        {
+            case "PUT_BILL":
+                return new Answer(new List<Row> { NewRow(new[] { ("res", (object)1) }) }, change: Insert("bill", NewRow(Columns(p).Where(c => c.Item1 != "action"))));
+            case "FETCH_MERCHANT_BY_BILL":
+                var bill = Find("bill", ("bill_id", p["bill_id"]));
+                var merchant = bill == null ? null : Find("epayment_clients", ("id_epayment_clients", bill["id_epayment_clients"]));
+                return new Answer(merchant == null ? new List<Row>() : new List<Row> { NewRow(new[] { ("shop_id", merchant["shop_id"]), ("API_ID", merchant["API_ID"]), ("API_password", merchant["API_password"]) }) });
+            case "QIWI_NOTIFICATION":
+                // Confirmed (res 1) only for a bill with this id and amount.
+                var paid = Find("bill", ("bill_id", p["bill_id"]), ("amount", p["amount"]));
+                return new Answer(new List<Row> { NewRow(new[] { ("res", (object)(paid == null ? 0 : 1)) }) },
+                    change: paid == null ? null : Update("bill", paid, ("status", p["status"]), ("result_code", p["result_code"])));
+            default:
+                throw UnknownAction(p);
+        }
+    }
+
+    private Row Balance(Row p) => Find("epayment_balance", ("id_epayment_balance", p["id_epayment_balance"]));
+
+    private Row Merchant(object client, object system) => Find("epayment_clients", ("id_clients", client), ("id_epayment_system", system));
+
+    private object Http(object system) => Find("epayment_system", ("id_epayment_system", system))?["http"];
+
+    private Row Find(string table, params (string Column, object Value)[] match) =>
+        Table(table).FirstOrDefault(row => match.All(m => Same(row.GetValueOrDefault(m.Column), m.Value)));
+
+    private int NextId(string table, string column) => Table(table).Select(row => Convert.ToInt32(row[column])).DefaultIfEmpty(0).Max() + 1;
+
+    private string Insert(string table, params Row[] rows)
     {
         Table(table).AddRange(rows);
-        return new Answer(null, change: string.Join(" ", rows.Select(row => $"{table} + {Show(row)}")));
+        return string.Join(" ", rows.Select(row => $"{table} + {Show(row)}"));
+    }
+
+    private static string Update(string table, Row row, params (string, object)[] values)
+    {
+        if (row == null)
+            return $"{table}: no such row";
+        foreach (var (column, value) in values)
+            row[column] = value;
+        return $"{table} updated: {Show(row)}";
     }
 
     private List<Row> Table(string name) => Tables.TryGetValue(Name(name), out var table) ? table : throw new InvalidOperationException($"Invalid object name '{name}'.");
@@ -84,6 +196,8 @@ public sealed class Database
     private static Exception UnknownAction(Row p) => new InvalidOperationException($"Unknown @action {Show(Action(p))}.");
 
     private static string Name(string name) => name.Trim().Split('.').Last().Trim('[', ']');
+
+    private static IEnumerable<(string, object)> Columns(Row row) => row.Select(c => (c.Key, c.Value));
 
     private static Row NewRow(IEnumerable<(string, object)> columns)
     {

@@ -84,11 +84,11 @@ public sealed class Database
                 // No row when the client has no merchant for the system.
                 var merchant = Merchant(p["id_clients"], p["epayment_system_id"]);
                 if (merchant == null)
-                    return new Answer(new List<Row>());
+                    return OneRow(null);
                 var balance = NewRow(new[] { ("id_epayment_balance", (object)NextId("epayment_balance", "id_epayment_balance")), ("id_clients", p["id_clients"]),
                     ("id_epayment_system", p["epayment_system_id"]), ("summa_rur", p["summa_rur"]), ("comment", p["comment"]), ("id_epayment_state", 0), ("seed", p.GetValueOrDefault("seed")) });
                 var change = Insert("epayment_balance", balance);
-                return new Answer(new List<Row> { NewRow(new[] { ("id", balance["id_epayment_balance"]) }.Concat(Columns(merchant)).Append(("http", Http(p["epayment_system_id"])))) }, change: change);
+                return OneRow(NewRow(new[] { ("id", balance["id_epayment_balance"]) }.Concat(Columns(merchant)).Append(("http", Http(p["epayment_system_id"])))), change);
             case "SYS_BALANCE_ST":
                 // State 1 on @is_ok = 1, 2 on @is_not = 1; keeps @tid, the card values and @orderId that were sent.
                 var state = Same(p["is_ok"], 1) ? 1 : Same(p["is_not"], 1) ? 2 : (object)null;
@@ -109,10 +109,10 @@ public sealed class Database
             case "GET_ORDER_BY_ID":
                 var balance = Action(p) == "GET_ORDER_BY_ID" ? Balance(p) : Find("epayment_balance", ("order_id", p["order_id"]));
                 if (balance == null)
-                    return new Answer(new List<Row>());
+                    return OneRow(null);
                 var merchant = Merchant(balance["id_clients"], balance.GetValueOrDefault("id_epayment_system"));
-                return new Answer(new List<Row> { NewRow(new[] { ("id_epayment_balance", balance["id_epayment_balance"]), ("summa_rur", balance["summa_rur"]),
-                    ("id_epayment_state", balance["id_epayment_state"]), ("login", merchant?["login"]), ("pass", merchant?["pass"]), ("http", Http(balance.GetValueOrDefault("id_epayment_system"))) }) });
+                return OneRow(NewRow(new[] { ("id_epayment_balance", balance["id_epayment_balance"]), ("summa_rur", balance["summa_rur"]),
+                    ("id_epayment_state", balance["id_epayment_state"]), ("login", merchant?["login"]), ("pass", merchant?["pass"]), ("http", Http(balance.GetValueOrDefault("id_epayment_system"))) }));
             default:
                 throw UnknownAction(p);
         }
@@ -126,13 +126,13 @@ public sealed class Database
         {
             var client = Find("epayment_clients", ("id_clients", p["id_clients"]));
             var invType = client == null ? null : Find("invtype", ("id_invtype", client["id_invtype"]));
-            return new Answer(client == null ? new List<Row>() : new List<Row> { NewRow(new[] { ("id_invtype", client["id_invtype"]), ("code", invType?["code"]), ("reason", invType?["reason"]), ("maxId", maxId) }) });
+            return OneRow(client == null ? null : NewRow(new[] { ("id_invtype", client["id_invtype"]), ("code", invType?["code"]), ("reason", invType?["reason"]), ("maxId", maxId) }));
         }
         if (!action.EndsWith("_INFO"))
             throw UnknownAction(p);
         // NAME_INFO: the merchant for @id_epayment_system, or when none is sent, for the system called NAME.
         var merchant = Merchant(p["id_clients"], p.GetValueOrDefault("id_epayment_system") ?? Find("epayment_system", ("name", action[..^5]))?["id_epayment_system"]);
-        return new Answer(merchant == null ? new List<Row>() : new List<Row> { NewRow(Columns(merchant).Append(("maxId", maxId))) });
+        return OneRow(merchant == null ? null : NewRow(Columns(merchant).Append(("maxId", maxId))));
     }
 
     private Answer CreateInvoiceProc(Row p)
@@ -148,20 +148,23 @@ public sealed class Database
         switch (Action(p))
         {
             case "PUT_BILL":
-                return new Answer(new List<Row> { NewRow(new[] { ("res", (object)1) }) }, change: Insert("bill", NewRow(Columns(p).Where(c => c.Item1 != "action"))));
+                return OneRow(NewRow(new[] { ("res", (object)1) }), Insert("bill", NewRow(Columns(p).Where(c => c.Item1 != "action"))));
             case "FETCH_MERCHANT_BY_BILL":
                 var bill = Find("bill", ("bill_id", p["bill_id"]));
                 var merchant = bill == null ? null : Find("epayment_clients", ("id_epayment_clients", bill["id_epayment_clients"]));
-                return new Answer(merchant == null ? new List<Row>() : new List<Row> { NewRow(new[] { ("shop_id", merchant["shop_id"]), ("API_ID", merchant["API_ID"]), ("API_password", merchant["API_password"]) }) });
+                return OneRow(merchant == null ? null : NewRow(new[] { ("shop_id", merchant["shop_id"]), ("API_ID", merchant["API_ID"]), ("API_password", merchant["API_password"]) }));
             case "QIWI_NOTIFICATION":
                 // Confirmed (res 1) only for a bill with this id and amount.
                 var paid = Find("bill", ("bill_id", p["bill_id"]), ("amount", p["amount"]));
-                return new Answer(new List<Row> { NewRow(new[] { ("res", (object)(paid == null ? 0 : 1)) }) },
-                    change: paid == null ? null : Update("bill", paid, ("status", p["status"]), ("result_code", p["result_code"])));
+                return OneRow(NewRow(new[] { ("res", (object)(paid == null ? 0 : 1)) }),
+                    paid == null ? null : Update("bill", paid, ("status", p["status"]), ("result_code", p["result_code"])));
             default:
                 throw UnknownAction(p);
         }
     }
+
+    // A result set of one row, or of none when row is null.
+    private static Answer OneRow(Row row, string change = null) => new(row == null ? new List<Row>() : new List<Row> { row }, change: change);
 
     private Row Balance(Row p) => Find("epayment_balance", ("id_epayment_balance", p["id_epayment_balance"]));
 

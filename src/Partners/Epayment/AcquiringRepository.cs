@@ -68,11 +68,11 @@ namespace Renrilix.Partners.Domain.DbStore.Partners.Epayment
                                     ShopId = r["shop_id"].ToString(),
                                     ScId = r["sc_id"].ToString(),
                                     IdInvType = r["id_invtype"] != DBNull.Value ? (int)r["id_invtype"] : -1,
-                                    AC = (r["AC"] != (object)DBNull.Value) ? (bool)r["AC"] : false,
-                                    PC = (r["PC"] != (object)DBNull.Value) ? (bool)r["PC"] : false,
-                                    WM = (r["WM"] != (object)DBNull.Value) ? (bool)r["WM"] : false,
-                                    GP = (r["GP"] != (object)DBNull.Value) ? (bool)r["GP"] : false,
-                                    MC = (r["MC"] != (object)DBNull.Value) ? (bool)r["MC"] : false,
+                                    AC = (r["AC"] != DBNull.Value) ? (bool)r["AC"] : false,
+                                    PC = (r["PC"] != DBNull.Value) ? (bool)r["PC"] : false,
+                                    WM = (r["WM"] != DBNull.Value) ? (bool)r["WM"] : false,
+                                    GP = (r["GP"] != DBNull.Value) ? (bool)r["GP"] : false,
+                                    MC = (r["MC"] != DBNull.Value) ? (bool)r["MC"] : false,
                                     ApiId = r["API_ID"].ToString(),
                                     ApiPassword = r["API_password"].ToString(),
                                     QiwiLogin = r["ilogin"].ToString(),
@@ -225,9 +225,6 @@ namespace Renrilix.Partners.Domain.DbStore.Partners.Epayment
             long? tId = null, 
             Guid? orderId = null)
         {
-            // The value is rebuilt from its lowercase text. Null stays null, so @orderId is only
-            // sent when a Guid was passed in.
-            Guid? or = orderId == null ? null : (Guid?)Guid.Parse(orderId.ToString().ToLower());
             try {                
                 using (var conn = new SqlConnection(_connectionString)) {
                     using (var cmd = new SqlCommand("epayment_system_proc", conn)) {
@@ -252,7 +249,7 @@ namespace Renrilix.Partners.Domain.DbStore.Partners.Epayment
                             cmd.Parameters.AddWithValue("@card_number", pan);
                         }
                         if (orderId != null) {
-                            cmd.Parameters.AddWithValue("@orderId", or);
+                            cmd.Parameters.AddWithValue("@orderId", orderId);
                         }
                         // Для Web-Pay 
                         await conn.OpenAsync();

@@ -125,7 +125,6 @@ namespace Renrilix.Partners.Domain.DbStore.Metrika
                 new XDeclaration("1.0", "utf-8", "true"),
                 new XElement("stat_click",
                     metrikaItems.Select(el => {
-                        var i = el;
                         // A page matches when its client is one lower than the item's client and
                         // code and place agree; an item with client 3 matches a page row with
                         // client 2.
@@ -137,13 +136,13 @@ namespace Renrilix.Partners.Domain.DbStore.Metrika
                             // the same code and place, whatever its client.
                             idPage = pages.FirstOrDefault(p => p.Code == el.Page && p.Place == el.Place)?.IdPages;
                         }
-                        return new {i, idPages = idPage};
+                        return new { item = el, idPages = idPage };
                     }).Select(p =>
                         new XElement("item",
-                            new XElement("id_banners", p.i.BannerID),
-                            new XElement("dt", string.Format(itemPattern, p.i.Year, p.i.Month.ToString().PadLeft(2, '0'), p.i.Day.ToString().PadLeft(2, '0'), p.i.Hour.ToString().PadLeft(2, '0'))),
-                            new XElement("cnt", p.i.Pokazov),
-                            new XElement("id_city", p.i.CityID),
+                            new XElement("id_banners", p.item.BannerID),
+                            new XElement("dt", string.Format(itemPattern, p.item.Year, p.item.Month.ToString().PadLeft(2, '0'), p.item.Day.ToString().PadLeft(2, '0'), p.item.Hour.ToString().PadLeft(2, '0'))),
+                            new XElement("cnt", p.item.Pokazov),
+                            new XElement("id_city", p.item.CityID),
                             new XElement("id_clients", 1),
                             new XElement("id_pages", p.idPages??1))
                     )));
@@ -164,7 +163,6 @@ namespace Renrilix.Partners.Domain.DbStore.Metrika
                 new XDeclaration("1.0", "utf-8", "true"),
                 new XElement("stat_click",
                     new[] { click }.Select(el => {
-                        var i = el;
                         // Same page rule as for impressions: client shifted by one first, then
                         // code and place only, then page id 1.
                         var page = pages.FirstOrDefault(p => p.Client == el.Client - 1 && p.Code == el.Code && p.Place == el.Place);
@@ -173,15 +171,15 @@ namespace Renrilix.Partners.Domain.DbStore.Metrika
                         {
                             idPage = pages.FirstOrDefault(p => p.Code == el.Code && p.Place == el.Place)?.IdPages;
                         }
-                        return new { i, idPages = idPage };
+                        return new { item = el, idPages = idPage };
                     }).Select(p =>
                         new XElement("item",
-                            new XElement("id_banners", p.i.IdBanners),
+                            new XElement("id_banners", p.item.IdBanners),
                             new XElement("dt", string.Format(itemPattern, now.Year, now.Month.ToString().PadLeft(2, '0'), now.Day.ToString().PadLeft(2, '0'), now.Hour.ToString().PadLeft(2, '0'))),
-                            new XElement("banner_link", p.i.Link),
-                            new XElement("ip", p.i.Ip),
-                            new XElement("id_city", p.i.idCity),
-                            new XElement("id_clients", p.i.IdClients),
+                            new XElement("banner_link", p.item.Link),
+                            new XElement("ip", p.item.Ip),
+                            new XElement("id_city", p.item.idCity),
+                            new XElement("id_clients", p.item.IdClients),
                             new XElement("id_pages", p.idPages??1))
                     )));
             return result;

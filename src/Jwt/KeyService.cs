@@ -74,11 +74,11 @@ namespace Renrilix.Partners.Domain.DbStore.Jwt
             RSAParameters importedKey;
             // The stored text must be RSAParameters in XmlSerializer format; any other shape
             // throws on first access to RsaKey.
-            XmlSerializer formatter = new XmlSerializer(typeof(RSAParameters));
+            XmlSerializer serializer = new XmlSerializer(typeof(RSAParameters));
 
-            using (var ms = new StringReader(key))
+            using (var reader = new StringReader(key))
             {
-                importedKey = (RSAParameters)formatter.Deserialize(ms);
+                importedKey = (RSAParameters)serializer.Deserialize(reader);
             }
 
             return new RsaSecurityKey(importedKey);
